@@ -287,7 +287,7 @@ namespace Bravilio.ixreRio.RabbitMQTransport
                  */
 
                    IBasicProperties props = this.channel.CreateBasicProperties();
-                   props.Headers = new Dictionary<string, byte[]>();
+                   props.Headers = new Dictionary<string, object>();
                    bool msgChange = false;
                    bool hdrChange = false;
 
@@ -380,22 +380,22 @@ namespace Bravilio.ixreRio.RabbitMQTransport
                 }
                 if (props.Headers != null)
                 {
-                    loprops.Headers = new Dictionary<string, byte[]>();
+                    loprops.Headers = new Dictionary<string, object>();
                     var propDictNum=props.Headers.GetEnumerator();
                     while (propDictNum.MoveNext())
                     {
-                        loprops.Headers.Add(propDictNum.Key, propDictNum.Value);
+                        loprops.Headers.Add(propDictNum.Current.Key, propDictNum.Current.Value);
                     }
 
                     // force the ESB exchange header into these events
-                    if (!loprops.Headers.Contains("exchange"))
+                    if (!loprops.Headers.ContainsKey("exchange"))
                     {
                         loprops.Headers.Add("exchange", UTF8Encoding.UTF8.GetBytes(this.exchange));
                     }
                 }
                 else
                 {
-                    loprops.Headers = new Dictionary<string, byte[]>();
+                    loprops.Headers = new Dictionary<string, object>();
                     loprops.Headers.Add("exchange", UTF8Encoding.UTF8.GetBytes(this.exchange));
                 }
 
@@ -440,7 +440,7 @@ namespace Bravilio.ixreRio.RabbitMQTransport
 
                     if (props.Headers == null)
                     {
-                        props.Headers = new Dictionary<string, byte[]>();
+                        props.Headers = new Dictionary<string, object>();
                         props.Headers.Add("exchange", UTF8Encoding.UTF8.GetBytes(this.exchange));
                     }
 
@@ -497,8 +497,8 @@ namespace Bravilio.ixreRio.RabbitMQTransport
             // static properties - do not change the virtual host or protocol
             this.factory.VirtualHost = "/";
 
-            // get the protocol from the Environment
-            this.factory.Protocol = Protocols.FromEnvironment();
+            // the default protocol, AMQP 0-9-1 (the only one RabbitMQ.Client 5.x speaks)
+            this.factory.Protocol = Protocols.DefaultProtocol;
 
             if (!String.IsNullOrEmpty(port))
             {
@@ -674,7 +674,7 @@ namespace Bravilio.ixreRio.RabbitMQTransport
             while (this.serviceRunning && this.channel.IsOpen)
             {
                 // wait for next message for timeout milliseconds
-                Object args;
+                BasicDeliverEventArgs args;
                 // Dequeue returns false when DEQUEUE_TIMEOUT milliseconds pass with no message, so
                 // serviceRunning is rechecked at least that often. This bounds how long
                 // terminate() blocks in Join while the queue is idle.
