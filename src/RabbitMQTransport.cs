@@ -98,6 +98,7 @@ namespace Bravilio.ixreRio.RabbitMQTransport
                             .Append(Environment.NewLine);
 
                 }
+                logger.Info(sb.ToString());
             }
         }
 
@@ -388,12 +389,12 @@ namespace Bravilio.ixreRio.RabbitMQTransport
                     }
 
                     // force the ESB exchange header into these events
-                    if (!loprops.Headers.ContainsKey("exchange"))
+                    if (!loprops.Headers.ContainsKey("exchange") && !String.IsNullOrEmpty(this.exchange))
                     {
                         loprops.Headers.Add("exchange", UTF8Encoding.UTF8.GetBytes(this.exchange));
                     }
                 }
-                else
+                else if (!String.IsNullOrEmpty(this.exchange))
                 {
                     loprops.Headers = new Dictionary<string, object>();
                     loprops.Headers.Add("exchange", UTF8Encoding.UTF8.GetBytes(this.exchange));
@@ -438,7 +439,7 @@ namespace Bravilio.ixreRio.RabbitMQTransport
                         props.ReplyTo = this.route;
                     }
 
-                    if (props.Headers == null)
+                    if (props.Headers == null && !String.IsNullOrEmpty(this.exchange))
                     {
                         props.Headers = new Dictionary<string, object>();
                         props.Headers.Add("exchange", UTF8Encoding.UTF8.GetBytes(this.exchange));

@@ -178,6 +178,28 @@ namespace Bravilio.ixreRio.RabbitMQTransport.Tests
         }
 
         [Fact]
+        public void plainQueueReceivesWithAndWithoutProperties()
+        {
+            string queue = fresh();
+            Collector collector = new Collector();
+            using (RabbitMQTransport transport = start(collector, "QUEUE=" + queue))
+            {
+                transport.publish("", queue, new ESBEventProperties(), Encoding.UTF8.GetBytes("props"));
+                transport.publish("", queue, "replyQueue", "", "", Encoding.UTF8.GetBytes("six"));
+                transport.publish("", queue, (IESBEventProperties)null, Encoding.UTF8.GetBytes("bare"));
+
+                ESBDeliveryEventArgs args = collector.next();
+                Assert.Equal("props", Encoding.UTF8.GetString(args.Body));
+                Assert.Equal("", args.Exchange);
+                Assert.Equal(queue, args.Properties.ReplyTo);
+                args = collector.next();
+                Assert.Equal("six", Encoding.UTF8.GetString(args.Body));
+                Assert.Equal("replyQueue", args.Properties.ReplyTo);
+                Assert.Equal("bare", Encoding.UTF8.GetString(collector.next().Body));
+            }
+        }
+
+        [Fact]
         public void encodedPasswordsConnectAndAWrongOneIsReported()
         {
             foreach (string[] password in new[] { new[] { "AT_0", "k{iyx" }, new[] { "AT_1", "6775657374" } })
