@@ -56,6 +56,9 @@ namespace Bravilio.ixreRio.RabbitMQTransport
         /// <summary> Is a worker</summary>
         private Boolean isWorker;
 
+        /// <summary> Has the queue been purged since the service thread started</summary>
+        private Boolean isQueuePurged;
+
         private static Int32 DEQUEUE_TIMEOUT = 100;
 
         /// <summary> The last exception </summary>
@@ -177,11 +180,14 @@ namespace Bravilio.ixreRio.RabbitMQTransport
                 // processed.
                 this.serviceThread.Join();
                 this.serviceThread = null;
+                // the disposed channel must not end the wait of a later initialize()
+                this.channel = null;
             }
         }
         
         public void run()
         {
+            this.isQueuePurged = false;
 
             // broker connection support for auto reconnect(just loop)
             while (this.serviceRunning)
@@ -650,8 +656,13 @@ namespace Bravilio.ixreRio.RabbitMQTransport
                 }
             }
 
-            // prime the pump by removing all messages in the queue
-            channel.QueuePurge(queueDefinition.QueueName);
+            // prime the pump by removing all messages in the queue, once a start: a reopened
+            // channel keeps the messages still pending
+            if (!this.isQueuePurged)
+            {
+                channel.QueuePurge(queueDefinition.QueueName);
+                this.isQueuePurged = true;
+            }
 
             // prefetch 1
             channel.BasicQos(0, 1, false);
@@ -727,10 +738,13 @@ namespace Bravilio.ixreRio.RabbitMQTransport
         int getMessageID()
         {
             // The counter wraps, so ids run 1..999 and then start again at 1. A MessageId
-            // therefore repeats every 999 generated ids.
-            if (this.messageCount >= 999) this.messageCount = 0;
-            this.messageCount += 1;
-            return this.messageCount;
+            // therefore repeats every 999 generated ids. The lock keeps publishing threads apart.
+            lock (this)
+            {
+                if (this.messageCount >= 999) this.messageCount = 0;
+                this.messageCount += 1;
+                return this.messageCount;
+            }
         }
     }
 }

@@ -24,9 +24,17 @@ namespace Bravilio.ixreRio.RabbitMQTransport.Tests
         {
             public readonly BlockingCollection<ESBDeliveryEventArgs> messages = new BlockingCollection<ESBDeliveryEventArgs>();
 
+            /// <summary> When set, the next message is kept and then refused with an exception </summary>
+            public bool failNext;
+
             public void processMessage(ESBDeliveryEventArgs args)
             {
                 this.messages.Add(args);
+                if (this.failNext)
+                {
+                    this.failNext = false;
+                    throw new InvalidOperationException("refused");
+                }
             }
 
             public ESBDeliveryEventArgs next()
@@ -164,6 +172,18 @@ namespace Bravilio.ixreRio.RabbitMQTransport.Tests
                 Assert.Equal(10, bodies.Distinct().Count());
                 Assert.NotEmpty(first.messages);
                 Assert.NotEmpty(second.messages);
+            }
+
+            // a processing error reopens the channel, and the messages still queued are not purged
+            Collector failing = new Collector { failNext = true };
+            using (RabbitMQTransport worker = start(failing, "EXCHANGE=" + exchange, "QUEUE=" + queue, "USE_WORKER=true"))
+            {
+                foreach (string body in new[] { "a", "b", "c" })
+                {
+                    worker.publish(queue, new ESBEventProperties(), Encoding.UTF8.GetBytes(body));
+                }
+                string[] received = { text(failing.next().Body), text(failing.next().Body), text(failing.next().Body) };
+                Assert.Equal(new[] { "a", "b", "c" }, received.OrderBy(b => b));
             }
 
             // with no auto-delete setting a worker's exchange and queue stay on the broker
