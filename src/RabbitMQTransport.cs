@@ -511,8 +511,7 @@ namespace Bravilio.ixreRio.RabbitMQTransport
             {
                 // int.Parse throws on a non-numeric BROKER_PORT. The exception escapes
                 // initialize() before the service thread is started.
-                int portId = int.Parse(port);
-                this.factory.Port = portId;
+                this.factory.Port = int.Parse(port);
             }
             else
             {
@@ -622,7 +621,7 @@ namespace Bravilio.ixreRio.RabbitMQTransport
                     // A worker declares a named queue whose auto-delete flags come from
                     // configure(), so with the defaults it outlasts this connection and can be
                     // shared by several workers.
-                    channel.ExchangeDeclare(this.exchange, ExchangeType.Direct, false, (bool)this.isExchangeAutoDelete, null); 
+                    channel.ExchangeDeclare(this.exchange, ExchangeType.Direct, false, this.isExchangeAutoDelete, null); 
 
                     queueDefinition = channel.QueueDeclare(this.route, false, false, this.isQueueAutoDelete, null);
 
@@ -686,16 +685,15 @@ namespace Bravilio.ixreRio.RabbitMQTransport
             while (this.serviceRunning && this.channel.IsOpen)
             {
                 // wait for next message for timeout milliseconds
-                BasicDeliverEventArgs args;
+                BasicDeliverEventArgs deliveryArgs;
                 // Dequeue returns false when DEQUEUE_TIMEOUT milliseconds pass with no message, so
                 // serviceRunning is rechecked at least that often. This bounds how long
                 // terminate() blocks in Join while the queue is idle.
-                if (consumer.Queue.Dequeue(DEQUEUE_TIMEOUT, out args))
+                if (consumer.Queue.Dequeue(DEQUEUE_TIMEOUT, out deliveryArgs))
                 {
                     // The ack sits in a finally block, so a message is acknowledged even when
                     // processMessage throws. It is not redelivered, and the exception goes on to
                     // run(), which treats it as a channel failure and opens a new channel.
-                    BasicDeliverEventArgs deliveryArgs = (BasicDeliverEventArgs)args;
                     // delivery events have been messy so finish processing quickly
                     try
                     {
