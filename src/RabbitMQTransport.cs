@@ -7,6 +7,7 @@ using log4net;
 using System.Text;
 using RabbitMQ.Client.Exceptions;
 using RabbitMQ.Client.Events;
+using RabbitMQ.Client.Framing;
 
 namespace Bravilio.ixreRio.RabbitMQTransport
 {
@@ -230,7 +231,7 @@ namespace Bravilio.ixreRio.RabbitMQTransport
 										// Channel and connection are closed only on shutdown. A
 										// receive loop that ends for any other reason falls
 										// through to open a new channel.
-										channel.Close(200, "Goodbye");
+										channel.Close(Constants.ReplySuccess, "Goodbye");
 										conn.Close();
 									}
                                 }
