@@ -357,61 +357,61 @@ namespace Bravilio.ixreRio.RabbitMQTransport
         /// <param name="message">The message.</param>
         public void publish(string targetExchange,string targetRoute, IESBEventProperties props, byte[] message)
         {
-            IBasicProperties loprops;
+            IBasicProperties basicProps;
             if (props != null)
             {
                 // This needs an open channel. Publishing before initialize() has produced one
                 // throws here, because this overload has no guard.
-                loprops = this.channel.CreateBasicProperties();
+                basicProps = this.channel.CreateBasicProperties();
                 if (props.CorrelationId != null)
                 {
-                    loprops.CorrelationId = props.CorrelationId;
+                    basicProps.CorrelationId = props.CorrelationId;
                 }
                 if (props.MessageId != null)
                 {
-                    loprops.MessageId = props.MessageId;
+                    basicProps.MessageId = props.MessageId;
                 }
                 else
                 {
                     // When the caller gives no MessageId, one is taken from the wrapping counter.
-                    loprops.MessageId = this.getMessageID().ToString();
+                    basicProps.MessageId = this.getMessageID().ToString();
                 }
                 if (props.ReplyTo != null)
                 {
-                    loprops.ReplyTo = props.ReplyTo;
+                    basicProps.ReplyTo = props.ReplyTo;
                 }
                 else
                 {
                     // A missing ReplyTo defaults to this transport's own queue, so replies come
                     // back to it.
-                    loprops.ReplyTo = this.route;
+                    basicProps.ReplyTo = this.route;
                 }
                 if (props.Headers != null)
                 {
-                    loprops.Headers = new Dictionary<string, object>();
-                    var propDictNum=props.Headers.GetEnumerator();
-                    while (propDictNum.MoveNext())
+                    basicProps.Headers = new Dictionary<string, object>();
+                    var headerEnumerator = props.Headers.GetEnumerator();
+                    while (headerEnumerator.MoveNext())
                     {
-                        loprops.Headers.Add(propDictNum.Current.Key, propDictNum.Current.Value);
+                        basicProps.Headers.Add(headerEnumerator.Current.Key, headerEnumerator.Current.Value);
                     }
 
                     // force the ESB exchange header into these events
-                    if (!loprops.Headers.ContainsKey("exchange") && !String.IsNullOrEmpty(this.exchange))
+                    if (!basicProps.Headers.ContainsKey("exchange") && !String.IsNullOrEmpty(this.exchange))
                     {
-                        loprops.Headers.Add("exchange", UTF8Encoding.UTF8.GetBytes(this.exchange));
+                        basicProps.Headers.Add("exchange", UTF8Encoding.UTF8.GetBytes(this.exchange));
                     }
                 }
                 else if (!String.IsNullOrEmpty(this.exchange))
                 {
-                    loprops.Headers = new Dictionary<string, object>();
-                    loprops.Headers.Add("exchange", UTF8Encoding.UTF8.GetBytes(this.exchange));
+                    basicProps.Headers = new Dictionary<string, object>();
+                    basicProps.Headers.Add("exchange", UTF8Encoding.UTF8.GetBytes(this.exchange));
                 }
 
-                this.publish(targetExchange, targetRoute, loprops, message);
+                this.publish(targetExchange, targetRoute, basicProps, message);
                 return;
             }
-            loprops = null;
-            this.publish(targetExchange, targetRoute, loprops, message);
+            basicProps = null;
+            this.publish(targetExchange, targetRoute, basicProps, message);
         }
 
         /// <summary>
